@@ -99,7 +99,7 @@ internal sealed class SmolderCast
     }
 
     internal void PrimaryHit(HealthComponent victim, float coefficient,
-        Vector3 position, float proc) => Hit(
+        Vector3 position, float proc = 1f) => Hit(
         victim, coefficient, position, DamageSource.Primary, true, proc);
 
     internal void Execute(HealthComponent victim)

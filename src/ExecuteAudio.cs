@@ -33,6 +33,11 @@ internal static class SmolderExecuteAudio
             ContentAddition.AddEffect(effects[version]);
         }
     }
+
+    internal static void Play(uint skinIndex, Vector3 position)
+    {
+        EffectManager.SpawnEffect(effects[skinIndex], new EffectData { origin = position }, true);
+    }
 }
 
 public sealed class SmolderExecutionSound : MonoBehaviour
