@@ -291,10 +291,10 @@ namespace UnityEngine
     public static class Time
     {
         internal static bool inFixed;
-        internal static float frameTime, frameDelta, fixedTime, unscaled;
-        public static float time => inFixed ? fixedTime : frameTime;
+        internal static float frameTime, frameDelta, fixedClock, unscaled;
+        public static float time => inFixed ? fixedClock : frameTime;
         public static float deltaTime => inFixed ? fixedDeltaTime : frameDelta;
-        public static float fixedTime_ => fixedTime;
+        public static float fixedTime => fixedClock;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float unscaledTime => unscaled;
         public static float unscaledDeltaTime { get; internal set; }
@@ -340,7 +340,7 @@ namespace UnityEngine
             while (accumulator >= Time.fixedDeltaTime - 1e-5f)
             {
                 accumulator -= Time.fixedDeltaTime;
-                Time.fixedTime += Time.fixedDeltaTime;
+                Time.fixedClock += Time.fixedDeltaTime;
                 Time.inFixed = true;
                 try { StartPending(); Broadcast("FixedUpdate"); } finally { Time.inFixed = false; }
             }

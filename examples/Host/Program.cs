@@ -90,9 +90,11 @@ static class Program
 
             Thread.Sleep(Math.Max(0, 16 - (int)((clock.Elapsed.TotalSeconds - last) * 1000)));
             double now = clock.Elapsed.TotalSeconds;
+            float fixedBefore = Time.fixedTime;
             Engine.Step((float)Math.Min(0.1, now - last));
             last = now;
-            foreach (var button in new[] { input.skill1, input.skill2, input.skill3, input.skill4 }) button.down = false;
+            // A press lasts until the game has seen it in a fixed step.
+            if (Time.fixedTime > fixedBefore) foreach (var button in new[] { input.skill1, input.skill2, input.skill3, input.skill4 }) button.down = false;
 
             foreach (EffectComponent effect in Engine.Live<EffectComponent>())
                 if (seen.Add(effect.GetInstanceID())) Console.WriteLine("effect " + effect.name.Replace("(Clone)", "").Replace("_EffectPrefab", "").Replace("Prefab", ""));

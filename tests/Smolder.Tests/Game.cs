@@ -60,10 +60,12 @@ namespace Solvavan.Smolder.Tests
             return Body(master.SpawnBody(position, Quaternion.identity));
         }
 
-        internal CharacterBody Enemy(Vector3 position)
+        internal CharacterBody Enemy(Vector3 position, float maxHealth = 110f)
         {
             GameObject template = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoMonsterMaster.prefab").WaitForCompletion();
-            return Body(Track(UnityEngine.Object.Instantiate(template)).GetComponent<CharacterMaster>().SpawnBody(position, Quaternion.Euler(0f, 180f, 0f)));
+            CharacterBody enemy = Body(Track(UnityEngine.Object.Instantiate(template)).GetComponent<CharacterMaster>().SpawnBody(position, Quaternion.Euler(0f, 180f, 0f)));
+            enemy.baseMaxHealth = enemy.healthComponent.health = maxHealth;
+            return enemy;
         }
 
         internal CharacterBody Body(CharacterBody body)
