@@ -80,9 +80,9 @@ namespace RoR2
             skills.secondary = Skill(root, "FireFMJ");
             skills.utility = Skill(root, "Roll");
             skills.special = Skill(root, "Barrage");
-            root.AddComponent<EntityStateMachine>().customName = "Body";
-            var bodyMachine = root.GetComponent<EntityStateMachine>();
-            bodyMachine.initialStateType = bodyMachine.mainStateType = new SerializableEntityStateType(typeof(GenericCharacterMain));
+            EntityStateMachine bodyMachine = root.AddComponent<EntityStateMachine>();
+            bodyMachine.customName = "Body";
+            bodyMachine.mainStateType = new SerializableEntityStateType(typeof(GenericCharacterMain));
             EntityStateMachine weapon = root.AddComponent<EntityStateMachine>();
             weapon.customName = "Weapon";
             weapon.initialStateType = weapon.mainStateType = new SerializableEntityStateType(typeof(Idle));
