@@ -33,7 +33,7 @@ namespace Solvavan.Smolder.Tests
             WaveOutEvent.RecordPath = Path.Combine(Folder, "audio.wav");
             BepInEx.Logging.Logger.MessageLogged += (level, source, text) => Log.Add(text);
             var ground = new GameObject("Ground") { layer = LayerIndex.world.intVal };
-            ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
+            ground.AddComponent<BoxCollider>().size = new Vector3(2000f, 1f, 2000f);
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
             new GameObject("GlobalEventManager").AddComponent<GlobalEventManager>();
             new GameObject("BepInEx_Manager").AddComponent<SmolderPlugin>();
