@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using NAudio.Wave;
 using RoR2;
@@ -71,6 +72,9 @@ static class Program
         var commands = new BlockingCollection<string>();
         new Thread(() => { string line; while ((line = Console.ReadLine()) != null) commands.Add(line); commands.CompleteAdding(); }) { IsBackground = true }.Start();
         BuffIndex practiceBuff = BuffCatalog.FindBuffIndex("SolvavanSmolderPractice");
+        // The tracking indicator is what a player sees over the primary's target.
+        FieldInfo indicatorField = typeof(SmolderTargetTracker).GetField("indicator", BindingFlags.Instance | BindingFlags.NonPublic);
+        string marked = null;
         var seen = new HashSet<int>();
         int practice = -1;
         float waitUntil = 0f, nextReport = 0f;
@@ -98,9 +102,12 @@ static class Program
 
             foreach (EffectComponent effect in Engine.Live<EffectComponent>())
                 if (seen.Add(effect.GetInstanceID())) Console.WriteLine("effect " + effect.name.Replace("(Clone)", "").Replace("_EffectPrefab", "").Replace("Prefab", ""));
+            var indicator = (Indicator)indicatorField.GetValue(player.GetComponent<SmolderTargetTracker>());
+            string mark = indicator != null && indicator.active && indicator.targetTransform ? Name(indicator.targetTransform.GetComponentInParent<CharacterBody>()) : "nothing";
+            if (mark != marked) Console.WriteLine("target indicator on " + (marked = mark));
             int stacks = player.GetBuffCount(practiceBuff);
             if (stacks != practice) Console.WriteLine("Dragon Practice: " + (practice = stacks));
-            if (!player.characterMotor.isGrounded && Time.unscaledTime >= nextReport)
+            if (!player.characterMotor.isGrounded && player.characterMotor.velocity.y != 0f && Time.unscaledTime >= nextReport)
             {
                 nextReport = Time.unscaledTime + 0.25f;
                 Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "airborne: height {0:0.00} m, vertical speed {1:0.00} m/s",
