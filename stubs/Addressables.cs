@@ -15,7 +15,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     public struct AsyncOperationHandle<T>
     {
         public T Result { get; internal set; }
-        public bool IsDone => true;
         public T WaitForCompletion() => Result;
     }
 }
@@ -90,7 +89,6 @@ namespace RoR2
             GameObject modelBase = Child(root, "ModelBase", Vector3.zero);
             GameObject model = Child(modelBase, "mdlCommandoDualies", Vector3.down);
             direction.targetTransform = modelBase.transform;
-            locator.modelBaseTransform = modelBase.transform;
             locator.modelTransform = model.transform;
             CharacterModel characterModel = model.AddComponent<CharacterModel>();
             characterModel.body = body;
@@ -111,7 +109,6 @@ namespace RoR2
             sphere.isTrigger = true;
             HurtBox hurtBox = hurtBoxObject.AddComponent<HurtBox>();
             hurtBox.healthComponent = root.GetComponent<HealthComponent>();
-            hurtBox.isBullseye = true;
             body.mainHurtBox = hurtBox;
             body.coreTransform = root.transform;
             return root;
@@ -126,7 +123,6 @@ namespace RoR2
             SkillFamily family = ScriptableObject.CreateInstance<SkillFamily>();
             family.variants = new[] { new SkillFamily.Variant { skillDef = def } };
             GenericSkill skill = root.AddComponent<GenericSkill>();
-            skill.skillName = name;
             skill._skillFamily = family;
             return skill;
         }
@@ -145,7 +141,7 @@ namespace RoR2
                     keyAsset = key,
                     displayRuleGroup = new DisplayRuleGroup { rules = new[] {
                         new ItemDisplayRule { ruleType = ItemDisplayRuleType.ParentedPrefab, childName = slot, followerPrefab = Prefab("Display" + item), localScale = Vector3.one },
-                        new ItemDisplayRule { ruleType = ItemDisplayRuleType.LimbMask, limbMask = LimbFlags.None } } }
+                        new ItemDisplayRule { ruleType = ItemDisplayRuleType.LimbMask } } }
                 });
             }
             rules.keyAssetRuleGroups = groups.ToArray();
@@ -159,7 +155,7 @@ namespace RoR2
             model.AddComponent<CharacterModel>();
             model.AddComponent<Animator>().fireEvents = true;
             model.AddComponent<AnimationEvents>();
-            model.AddComponent<PlaySoundOnEvent>().soundEvent = "Play_commando_select";
+            model.AddComponent<PlaySoundOnEvent>();
             model.AddComponent<ChildLocator>();
             Child(model, "CommandoMesh", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
             return root;

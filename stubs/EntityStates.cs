@@ -34,7 +34,6 @@ namespace EntityStates
         public InputBankTest inputBank => outer.GetComponent<InputBankTest>();
         public SkillLocator skillLocator => outer.GetComponent<SkillLocator>();
         public HealthComponent healthComponent => outer.GetComponent<HealthComponent>();
-        public ModelLocator modelLocator => outer.GetComponent<ModelLocator>();
         public bool isAuthority => !characterBody || characterBody.hasEffectiveAuthority;
 
         public virtual void OnEnter() { }
@@ -164,8 +163,6 @@ namespace RoR2
             SetNextState(next);
             return true;
         }
-        /// <summary>Enters the next state at once, as the game does for a skill pressed this step.</summary>
-        internal void ApplyNow() => Transition();
     }
 
     public class SkillLocator : MonoBehaviour
@@ -183,7 +180,6 @@ namespace RoR2
 
     public class GenericSkill : MonoBehaviour
     {
-        public string skillName;
         [SerializeField] internal SkillFamily _skillFamily;
         public int defaultVariantIndex;
         public SkillDef skillDef { get; private set; }
@@ -194,8 +190,6 @@ namespace RoR2
         public SkillFamily skillFamily => _skillFamily;
         public CharacterBody characterBody => GetComponent<CharacterBody>();
         public int maxStock => skillDef ? skillDef.baseMaxStock : 1;
-        public float finalRechargeInterval => skillDef ? skillDef.GetRechargeInterval(this) : 0f;
-        public float cooldownRemaining => stock >= maxStock ? 0f : Math.Max(0f, finalRechargeInterval - rechargeStopwatch);
 
         void Awake()
         {
@@ -290,8 +284,7 @@ namespace RoR2
         public class Node
         {
             public readonly string name;
-            public readonly bool isFolder;
-            public Node(string name, bool isFolder, Node parent = null) { this.name = name; this.isFolder = isFolder; }
+            public Node(string name, bool isFolder, Node parent = null) { this.name = name; }
         }
     }
 }
@@ -303,7 +296,6 @@ namespace UnityEngine.Networking
         /// <summary>The host runs as server.</summary>
         public static bool active { get; set; } = true;
         public static void Destroy(GameObject obj) => Object.Destroy(obj);
-        public static void Spawn(GameObject obj) { }
     }
 
     public class NetworkWriter
@@ -312,7 +304,6 @@ namespace UnityEngine.Networking
         readonly BinaryWriter writer;
         public NetworkWriter() { writer = new BinaryWriter(stream); }
         public void Write(Vector3 value) { writer.Write(value.x); writer.Write(value.y); writer.Write(value.z); }
-        public byte[] ToArray() => stream.ToArray();
     }
 
     public class NetworkReader

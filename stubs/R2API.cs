@@ -95,6 +95,5 @@ namespace R2API
         }
         public static void AddModdedDamageType(DamageInfo damageInfo, ModdedDamageType type) => AddModdedDamageType(ref damageInfo.damageType, type);
         public static void AddModdedDamageType(ref DamageTypeCombo combo, ModdedDamageType type) => combo.modded |= 1UL << (int)type;
-        public static bool HasModdedDamageType(DamageInfo damageInfo, ModdedDamageType type) => (damageInfo.damageType.modded & (1UL << (int)type)) != 0;
     }
 }

@@ -38,13 +38,12 @@ namespace RoR2
     public class HurtBox : MonoBehaviour
     {
         public HealthComponent healthComponent;
-        public bool isBullseye;
         public Collider collider => GetComponent<Collider>();
     }
 
     public class BuffDef : ScriptableObject
     {
-        public bool canStack, isDebuff, isHidden, isElite;
+        public bool canStack, isDebuff, isHidden;
         public Color buffColor = Color.white;
         public Sprite iconSprite;
         public BuffIndex buffIndex { get; internal set; } = BuffIndex.None;
@@ -74,8 +73,8 @@ namespace RoR2
         }
     }
 
-    [Flags] public enum DamageType : uint { Generic = 0, NonLethal = 1, BypassArmor = 2, BypassOneShotProtection = 4, BypassBlock = 8 }
-    public enum DamageSource { NoneSpecified, Primary, Secondary, Utility, Special, Equipment }
+    [Flags] public enum DamageType : uint { Generic = 0, BypassArmor = 2, BypassBlock = 8 }
+    public enum DamageSource { NoneSpecified, Primary, Secondary, Utility, Special }
     public struct DamageTypeCombo
     {
         public DamageType damageType;
@@ -193,7 +192,7 @@ namespace RoR2
 
     public class CharacterBody : MonoBehaviour
     {
-        [Flags] public enum BodyFlags { None = 0, IgnoreFallDamage = 1, Mechanical = 2, ImmuneToExecutes = 4, ImmuneToGoo = 8 }
+        [Flags] public enum BodyFlags { None = 0, IgnoreFallDamage = 1, ImmuneToExecutes = 4 }
 
         public string baseNameToken, subtitleNameToken;
         public Texture portraitIcon;
@@ -233,7 +232,6 @@ namespace RoR2
         public InputBankTest inputBank => GetComponent<InputBankTest>();
         public CharacterMotor characterMotor => GetComponent<CharacterMotor>();
         public SkillLocator skillLocator => GetComponent<SkillLocator>();
-        public ModelLocator modelLocator => GetComponent<ModelLocator>();
         public Vector3 corePosition => coreTransform ? coreTransform.position : transform.position;
         public Vector3 footPosition => transform.position + Vector3.down;
         public Vector3 aimOrigin => corePosition;
@@ -300,7 +298,6 @@ namespace RoR2
         CharacterBody body;
 
         public CharacterBody GetBody() => body;
-        public GameObject GetBodyObject() => body ? body.gameObject : null;
 
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {

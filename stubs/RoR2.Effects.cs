@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Events;
@@ -18,7 +17,6 @@ namespace RoR2
         public float scale = 1f;
         internal HurtBox hurtBox;
         public void SetHurtBoxReference(HurtBox hurtBox) => this.hurtBox = hurtBox;
-        public GameObject ResolveHurtBoxReference() => hurtBox ? hurtBox.gameObject : null;
     }
 
     public class EffectComponent : MonoBehaviour
@@ -136,12 +134,8 @@ namespace RoR2
         {
             string value = "100";
             public string GetString() => value;
-            public void SetString(string newValue) => value = newValue;
-            public void SetFloat(float newValue) => value = newValue.ToString(CultureInfo.InvariantCulture);
         }
         static readonly VolumeConVar cvVolumeMaster = new VolumeConVar(), cvVolumeSfx = new VolumeConVar();
-        public static VolumeConVar MasterVolume => cvVolumeMaster;
-        public static VolumeConVar SfxVolume => cvVolumeSfx;
     }
 }
 
@@ -218,8 +212,8 @@ namespace RoR2.Projectile
         }
     }
 
-    public class ProjectileSimple : MonoBehaviour { public float desiredForwardSpeed = 60f, lifetime = 5f; }
-    public class ProjectileImpactExplosion : MonoBehaviour { public float blastRadius = 3f; }
+    public class ProjectileSimple : MonoBehaviour { }
+    public class ProjectileImpactExplosion : MonoBehaviour { }
     public class ProjectileSingleTargetImpact : MonoBehaviour { }
 }
 

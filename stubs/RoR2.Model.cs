@@ -11,7 +11,7 @@ namespace RoR2
 {
     public class ModelLocator : MonoBehaviour
     {
-        public Transform modelTransform, modelBaseTransform;
+        public Transform modelTransform;
     }
 
     public class CharacterModel : MonoBehaviour
@@ -22,7 +22,7 @@ namespace RoR2
             public Renderer renderer;
             public Material defaultMaterial;
             public ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays, hideOnDeath;
+            public bool ignoreOverlays;
         }
         public CharacterBody body;
         public RendererInfo[] baseRendererInfos = new RendererInfo[0];
@@ -45,10 +45,9 @@ namespace RoR2
     }
 
     public class AnimationEvents : MonoBehaviour { }
-    public class PlaySoundOnEvent : MonoBehaviour { public string soundEvent; }
+    public class PlaySoundOnEvent : MonoBehaviour { }
 
     public enum ItemDisplayRuleType { ParentedPrefab, LimbMask }
-    public enum LimbFlags { None = 0, Head = 1, RightArm = 2, LeftArm = 4, RightCalf = 8, LeftCalf = 16 }
 
     [Serializable]
     public struct ItemDisplayRule
@@ -57,7 +56,6 @@ namespace RoR2
         public GameObject followerPrefab;
         public string childName;
         public Vector3 localPos, localAngles, localScale;
-        public LimbFlags limbMask;
     }
 
     [Serializable]
@@ -75,21 +73,9 @@ namespace RoR2
             public DisplayRuleGroup displayRuleGroup;
         }
         public KeyAssetRuleGroup[] keyAssetRuleGroups = new KeyAssetRuleGroup[0];
-        Dictionary<UnityEngine.Object, DisplayRuleGroup> runtime;
 
-        /// <summary>Builds the lookup from key asset to rules, a step at a time.</summary>
-        public IEnumerator GenerateRuntimeValuesAsync()
-        {
-            runtime = new Dictionary<UnityEngine.Object, DisplayRuleGroup>();
-            foreach (KeyAssetRuleGroup group in keyAssetRuleGroups)
-            {
-                if (group.keyAsset != null) runtime[group.keyAsset] = group.displayRuleGroup;
-                yield return null;
-            }
-        }
-
-        public DisplayRuleGroup FindDisplayRuleGroup(UnityEngine.Object keyAsset) =>
-            runtime != null && keyAsset != null && runtime.TryGetValue(keyAsset, out DisplayRuleGroup group) ? group : default;
+        // The game builds its item lookup here; nothing reads it in this host.
+        public IEnumerator GenerateRuntimeValuesAsync() { yield break; }
     }
 
     public class SkinDefParams : ScriptableObject

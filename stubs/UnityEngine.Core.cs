@@ -14,7 +14,6 @@ namespace UnityEngine
         public int order;
         public DefaultExecutionOrder(int order) { this.order = order; }
     }
-    [Flags] public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public class Object
     {
@@ -22,7 +21,6 @@ namespace UnityEngine
         readonly int id = ++nextId;
         internal bool destroyed;
         public virtual string name { get; set; } = "";
-        public HideFlags hideFlags;
         public int GetInstanceID() => id;
         public override string ToString() => name;
 
@@ -50,7 +48,6 @@ namespace UnityEngine
             if (t != null) { t.position = position; t.rotation = rotation; }
             return clone;
         }
-        public static T FindObjectOfType<T>() where T : Object => Engine.Live<T>().FirstOrDefault();
     }
 
     public class ScriptableObject : Object
@@ -74,24 +71,19 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
         public Transform transform { get; }
-        public GameObject gameObject => this;
 
-        public GameObject() : this("New Game Object") { }
-        public GameObject(string name, params Type[] types)
+        public GameObject(string name)
         {
             this.name = name;
             transform = new Transform();
             Attach(transform);
             Engine.objects.Add(this);
-            foreach (Type type in types) AddComponent(type);
         }
 
         public bool activeSelf => active;
         public bool activeInHierarchy => !destroyed && active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         internal bool Dormant => transform.root.gameObject.prefab;
         internal bool Live => activeInHierarchy && !Dormant;
-        public bool isStatic;
-        public Scene scene => default;
 
         internal void SetActiveSilently(bool value) => active = value;
         public void SetActive(bool value)
@@ -119,7 +111,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -157,21 +148,16 @@ namespace UnityEngine
         }
     }
 
-    public struct Scene { }
-
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject != null ? gameObject.name : base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
-        public string tag => gameObject.tag;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
 
         internal override void DestroyNow()
         {
@@ -206,8 +192,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool awoken, onEnabled, started;
-        public void Invoke(string method, float delay) => Engine.Later(delay, () => Engine.Send(this, method));
-        public void CancelInvoke() { }
     }
 
     public sealed class Transform : Component, IEnumerable
@@ -220,8 +204,6 @@ namespace UnityEngine
 
         public Transform parent { get => parentNode; set => SetParent(value, true); }
         public Transform root => parentNode == null ? this : parentNode.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
@@ -254,22 +236,17 @@ namespace UnityEngine
             get => parentNode == null ? localRotation : parentNode.rotation * localRotation;
             set => localRotation = parentNode == null ? value : Quaternion.Inverse(parentNode.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
         public Vector3 TransformVector(Vector3 vector) => rotation * Vector3.Scale(lossyScale, vector);
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformPoint(Vector3 point)
         {
             Vector3 local = Quaternion.Inverse(rotation) * (point - position), scale = lossyScale;
             return new Vector3(local.x / scale.x, local.y / scale.y, local.z / scale.z);
         }
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public void Rotate(Vector3 axis, float angle) => localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
-        public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
 
         public Transform Find(string path)
         {
@@ -297,7 +274,6 @@ namespace UnityEngine
         public static float fixedTime => fixedClock;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float unscaledTime => unscaled;
-        public static float unscaledDeltaTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
     }
@@ -306,13 +282,10 @@ namespace UnityEngine
     {
         public static bool isBatchMode { get; set; }
         public static bool isFocused { get; set; } = true;
-        public static bool isPlaying => true;
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
         public static void LogError(object message) => Console.WriteLine(message);
     }
 
@@ -334,7 +307,6 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.unscaled += deltaTime;
-            Time.unscaledDeltaTime = deltaTime;
             float scaled = deltaTime * Time.timeScale;
             accumulator += scaled;
             while (accumulator >= Time.fixedDeltaTime - 1e-5f)
