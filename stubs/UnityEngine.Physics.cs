@@ -18,21 +18,18 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public class Rigidbody : Component
     {
         public bool useGravity = true;
         public bool isKinematic;
-        public Vector3 velocity;
     }
 
     public class Collider : Component
     {
         public bool isTrigger;
         public bool enabled = true;
-        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
         // Ray (unit direction) against the shape grown by `grow`; misses when the origin is inside.
         internal virtual bool Cast(Vector3 o, Vector3 d, float grow, out float t, out Vector3 n) { t = 0f; n = Vector3.zero; return false; }
         internal virtual float DistanceTo(Vector3 p) => float.PositiveInfinity;
@@ -47,7 +44,6 @@ namespace UnityEngine
         {
             get { Vector3 s = transform.lossyScale; return radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z))); }
         }
-        public override Bounds bounds => new Bounds(WorldCenter, Vector3.one * (2f * WorldRadius));
         internal override float DistanceTo(Vector3 p) => Mathf.Max(0f, (p - WorldCenter).magnitude - WorldRadius);
         internal override bool Cast(Vector3 o, Vector3 d, float grow, out float t, out Vector3 n)
         {
@@ -72,7 +68,6 @@ namespace UnityEngine
         {
             get { Vector3 s = Vector3.Scale(size, transform.lossyScale); return new Vector3(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z)) * 0.5f; }
         }
-        public override Bounds bounds => new Bounds(WorldCenter, HalfExtents * 2f);
         internal override float DistanceTo(Vector3 p)
         {
             Vector3 q = p - WorldCenter, h = HalfExtents;

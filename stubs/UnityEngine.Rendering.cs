@@ -87,25 +87,17 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => textures[name] = value;
         public Texture GetTexture(string name) => textures.TryGetValue(name, out var t) ? t : null;
         public void SetColor(string name, Color value) => colors[name] = value;
-        public Color GetColor(string name) => colors.TryGetValue(name, out var c) ? c : default;
         public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out var f) ? f : 0f;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
     {
         readonly Dictionary<string, Vector4> vectors = new Dictionary<string, Vector4>();
         readonly Dictionary<string, float> floats = new Dictionary<string, float>();
-        public bool isEmpty => vectors.Count == 0 && floats.Count == 0;
         public void SetVector(string name, Vector4 value) => vectors[name] = value;
         public Vector4 GetVector(string name) => vectors.TryGetValue(name, out var v) ? v : default;
-        public void SetColor(string name, Color value) => vectors[name] = value;
-        public Color GetColor(string name) => GetVector(name);
-        public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out var f) ? f : 0f;
         public void Clear() { vectors.Clear(); floats.Clear(); }
         internal void CopyFrom(MaterialPropertyBlock other)
         {
@@ -129,7 +121,6 @@ namespace UnityEngine
     {
         Color32[] pixels = new Color32[0];
         Texture2D() { }
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             format = textureFormat; mipmapCount = mipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(width, height)), 2)) : 1;
@@ -143,7 +134,6 @@ namespace UnityEngine
             m_Width = width; m_Height = height; pixels = new Color32[width * height];
             return true;
         }
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { this.format = format; return Reinitialize(width, height); }
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void SetPixels32(Color32[] colors)
         {
@@ -200,30 +190,16 @@ namespace UnityEngine
     {
         [SerializeField] bool m_Enabled = true;
         [SerializeField] Material[] m_Materials = new Material[0];
-        Material instanced;
         MaterialPropertyBlock block;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         [field: SerializeField] public bool forceRenderingOff { get; set; }
         [field: SerializeField] public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         [field: SerializeField] public bool receiveShadows { get; set; } = true;
-        public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); }
         public Material sharedMaterial
         {
             get => m_Materials.Length > 0 ? m_Materials[0] : null;
             set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; }
         }
-        public Material material
-        {
-            get
-            {
-                var shared = sharedMaterial;
-                if (shared == null) return null;
-                if (!ReferenceEquals(instanced, shared)) { instanced = new Material(shared) { name = shared.name + " (Instance)" }; sharedMaterial = instanced; }
-                return instanced;
-            }
-            set => sharedMaterial = value;
-        }
-        public bool HasPropertyBlock() => block != null && !block.isEmpty;
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
             if (properties == null) { block = null; return; }
@@ -304,7 +280,6 @@ namespace UnityEngine
             public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMax = constant; curveMultiplier = constant; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; this.curve = curve; }
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
-            public float constant { get => constantMax; set => constantMax = value; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
@@ -368,8 +343,6 @@ namespace UnityEngine
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
         public TextureSheetAnimationModule textureSheetAnimation => new TextureSheetAnimationModule(this);
 
-        public bool isPlaying => playing;
-        public void Play(bool withChildren = true) { foreach (var s in Systems(withChildren)) s.playing = true; }
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) { foreach (var s in Systems(withChildren)) s.playing = false; }
         ParticleSystem[] Systems(bool withChildren) => withChildren && gameObject != null ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
 
@@ -406,9 +379,7 @@ namespace UnityEngine
             readonly ParticleSystem s; internal EmissionModule(ParticleSystem s) { this.s = s; }
             public bool enabled { get => s.m_Emission.enabled; set => s.m_Emission.enabled = value; }
             public MinMaxCurve rateOverTime { get => s.m_Emission.rateOverTime; set => s.m_Emission.rateOverTime = value; }
-            public int burstCount => s.m_Emission.bursts?.Length ?? 0;
             public void SetBursts(Burst[] bursts) => s.m_Emission.bursts = bursts == null ? new Burst[0] : (Burst[])bursts.Clone();
-            public int GetBursts(Burst[] bursts) { int n = Math.Min(burstCount, bursts.Length); Array.Copy(s.m_Emission.bursts, bursts, n); return n; }
         }
 
         public struct ShapeModule
@@ -482,18 +453,8 @@ namespace UnityEngine
         [SerializeField] Keyframe[] m_Keys;
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
         public Keyframe[] keys { get => (Keyframe[])m_Keys.Clone(); set => m_Keys = (value ?? new Keyframe[0]).OrderBy(k => k.time).ToArray(); }
-        public int length => m_Keys.Length;
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
             new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        public float Evaluate(float time)
-        {
-            var k = m_Keys; int n = k.Length, i = 0;
-            if (n == 0) return 0f;
-            while (i < n && k[i].time < time) i++;
-            if (i == 0) return k[0].value;
-            if (i == n) return k[n - 1].value;
-            return Mathf.LerpUnclamped(k[i - 1].value, k[i].value, Gradient.Fraction(k[i - 1].time, k[i].time, time));
-        }
     }
 
     public struct GradientColorKey
@@ -515,22 +476,10 @@ namespace UnityEngine
         public GradientColorKey[] colorKeys { get => (GradientColorKey[])m_ColorKeys.Clone(); set => m_ColorKeys = (value ?? new GradientColorKey[0]).OrderBy(k => k.time).ToArray(); }
         public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])m_AlphaKeys.Clone(); set => m_AlphaKeys = (value ?? new GradientAlphaKey[0]).OrderBy(k => k.time).ToArray(); }
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
-        internal static float Fraction(float t0, float t1, float t) => t1 > t0 ? Mathf.Clamp01((t - t0) / (t1 - t0)) : 0f;
-        public Color Evaluate(float time)
-        {
-            var c = Color.white; var ck = m_ColorKeys; int n = ck.Length, i = 0;
-            while (i < n && ck[i].time < time) i++;
-            if (n > 0) c = i == 0 ? ck[0].color : i == n ? ck[n - 1].color : Color.Lerp(ck[i - 1].color, ck[i].color, Fraction(ck[i - 1].time, ck[i].time, time));
-            float a = 1f; var ak = m_AlphaKeys; n = ak.Length; i = 0;
-            while (i < n && ak[i].time < time) i++;
-            if (n > 0) a = i == 0 ? ak[0].alpha : i == n ? ak[n - 1].alpha : Mathf.LerpUnclamped(ak[i - 1].alpha, ak[i].alpha, Fraction(ak[i - 1].time, ak[i].time, time));
-            c.a = a; return c;
-        }
     }
 
     public class Camera : Behaviour
     {
-        [field: SerializeField] public float fieldOfView { get; set; } = 60f;
         public static Camera main
         {
             get
