@@ -295,7 +295,6 @@ namespace UnityEngine
         internal static readonly List<GameObject> objects = new List<GameObject>();
         internal static readonly List<Component> components = new List<Component>();
         static readonly List<(Object target, float due)> destroys = new List<(Object, float)>();
-        static readonly List<(float due, Action action)> delayed = new List<(float, Action)>();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         static float accumulator;
         public static event Action<float> FrameEnded;
@@ -315,21 +314,24 @@ namespace UnityEngine
                 Time.fixedClock += Time.fixedDeltaTime;
                 Time.inFixed = true;
                 try { StartPending(); Broadcast("FixedUpdate"); } finally { Time.inFixed = false; }
+                // What a fixed step destroyed is gone before the next one.
+                DestroyDue();
             }
             Time.frameTime += scaled;
             Time.frameDelta = scaled;
             StartPending();
             Broadcast("Update");
             Broadcast("LateUpdate");
-            foreach (var entry in delayed.ToArray())
-                if (entry.due <= Time.frameTime) { delayed.Remove(entry); entry.action(); }
-            foreach (var entry in destroys.ToArray())
-                if (entry.due <= Time.frameTime) { destroys.Remove(entry); entry.target.DestroyNow(); }
+            DestroyDue();
             FrameEnded?.Invoke(deltaTime);
         }
 
         internal static void DestroyLater(Object target, float delay) => destroys.Add((target, Time.frameTime + delay));
-        internal static void Later(float delay, Action action) => delayed.Add((Time.frameTime + delay, action));
+        static void DestroyDue()
+        {
+            foreach (var entry in destroys.ToArray())
+                if (entry.due <= Time.frameTime) { destroys.Remove(entry); entry.target.DestroyNow(); }
+        }
 
         static IEnumerable<MonoBehaviour> Ordered() => components.OfType<MonoBehaviour>().ToArray()
             .OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0);

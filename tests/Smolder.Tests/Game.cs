@@ -68,6 +68,13 @@ namespace Solvavan.Smolder.Tests
             return enemy;
         }
 
+        internal void Wall(Vector3 position, Vector3 size)
+        {
+            var wall = Track(new GameObject("Wall") { layer = LayerIndex.world.intVal });
+            wall.AddComponent<BoxCollider>().size = size;
+            wall.transform.position = position;
+        }
+
         internal CharacterBody Body(CharacterBody body)
         {
             Track(body.gameObject);

@@ -8,14 +8,6 @@ namespace Solvavan.Smolder.Tests
     [Collection("Game")]
     public class PrimaryTests
     {
-        static GameObject Wall(Arena arena, Vector3 position, Vector3 size)
-        {
-            var wall = arena.Track(new GameObject("Wall") { layer = LayerIndex.world.intVal });
-            wall.AddComponent<BoxCollider>().size = size;
-            wall.transform.position = position;
-            return wall;
-        }
-
         [Fact]
         public void PrimaryBoltHitsTheEnemyInFrontForTwiceTheBodysDamage()
         {
@@ -53,7 +45,7 @@ namespace Solvavan.Smolder.Tests
             player.inputBank.aimDirection = Quaternion.Euler(0f, 25f, 0f) * Vector3.forward;
             Assert.Null(SmolderCombat.FindPrimaryTarget(player));
             player.inputBank.aimDirection = Vector3.forward;
-            Wall(arena, new Vector3(0f, 1f, 5f), new Vector3(10f, 4f, 0.5f));
+            arena.Wall(new Vector3(0f, 1f, 5f), new Vector3(10f, 4f, 0.5f));
             Arena.Step(0.02f);
             Assert.Null(SmolderCombat.FindPrimaryTarget(player));
             Assert.False(player.skillLocator.primary.IsReady());

@@ -44,9 +44,7 @@ namespace Solvavan.Smolder.Tests
             Arena.Step(0.3f);
             Assert.False(ball);
 
-            var wall = arena.Track(new GameObject("Wall") { layer = LayerIndex.world.intVal });
-            wall.AddComponent<BoxCollider>().size = new Vector3(20f, 10f, 1f);
-            wall.transform.position = new Vector3(0f, 3f, 15f);
+            arena.Wall(new Vector3(0f, 3f, 15f), new Vector3(20f, 10f, 1f));
             Arena.Step(7f);
             Arena.Press(player.inputBank.skill2);
             Arena.Step(0.4f);
