@@ -21,7 +21,6 @@ namespace RoR2
             public bool down;
             internal bool wasDown;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
         }
         public Vector3 moveVector;
         public Vector3 aimDirection = Vector3.forward;
