@@ -297,7 +297,6 @@ namespace RoR2
         public uint skinIndex;
         CharacterBody body;
 
-
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
             GameObject instance = Instantiate(bodyPrefab, position, rotation);
