@@ -74,40 +74,39 @@ namespace Solvavan.Smolder.Tests
             MethodInfo visible = typeof(SmolderLolVfx).GetMethod("VisibleFrames", Hidden);
             Assert.Equal(2, visible.Invoke(null, new object[] { sheet, 2, 2 }));
             Assert.Equal(1, visible.Invoke(null, new object[] { new Texture2D(4, 4, TextureFormat.RGBA32, false), 2, 2 }));
-
-            var board = new GameObject("Board");
-            board.AddComponent<MeshRenderer>();
-            SmolderTrailFlipbook flipbook = board.AddComponent<SmolderTrailFlipbook>();
-            flipbook.Columns = flipbook.Rows = 2;
-            flipbook.Frames = 3;
-            Arena.Step(0.7f);
-            var block = new MaterialPropertyBlock();
-            board.GetComponent<MeshRenderer>().GetPropertyBlock(block);
-            Assert.Equal(new Vector4(0.5f, 0.5f, 0f, 0f), block.GetVector("_MainTex_ST"));
-            Object.DestroyImmediate(board);
+            using var arena = new Arena();
+            CharacterBody player = arena.Player(new Vector3(0f, 1f, 0f));
+            arena.Enemy(new Vector3(0f, 1f, 40f));
+            Arena.Press(player.inputBank.skill4);
+            Arena.Step(1f);
+            Arena.Press(player.inputBank.skill1);
+            Arena.Step(0.26f);
+            var seen = Engine.Live<SmolderTrailFlipbook>().ToDictionary(flipbook => flipbook, flipbook => new HashSet<Vector4>());
+            for (int i = 0; i < 40; i++, Engine.Step(0.02f))
+                foreach (var (flipbook, offsets) in seen) { var block = new MaterialPropertyBlock(); flipbook.GetComponent<Renderer>().GetPropertyBlock(block); offsets.Add(block.GetVector("_MainTex_ST")); }
+            Assert.Equal(Enumerable.Repeat(4, 6), seen.Values.Select(offsets => offsets.Count));
         }
 
         [Fact]
         public void FireballCoresRollAndSquashAndTheWaveRipples()
         {
             using var arena = new Arena();
-            GameObject ball = arena.Track(new GameObject("Ball"));
-            ball.AddComponent<SmolderSneezeVisual>();
-            Transform core = new GameObject("Bubble_Interior").transform;
-            core.SetParent(ball.transform, false);
-            Engine.Step(0.02f);
-            Quaternion start = core.rotation;
-            foreach (float y in new[] { 1f, 0.9f, 0.7f, 0.4f, 0.0f, 0.3f })
-            {
-                ball.transform.position += new Vector3(0.2f, 0f, 0f);
-                ball.transform.position = new Vector3(ball.transform.position.x, y, 0f);
-                Engine.Step(0.05f);
-            }
-            Assert.True(Quaternion.Angle(start, core.rotation) > 10f);
-            Assert.True(core.localScale.y < 0.95f && core.localScale.x > 1.02f);
-
             CharacterBody player = arena.Player(new Vector3(0f, 1f, 0f));
             Arena.Step(0.1f);
+            Arena.Press(player.inputBank.skill2);
+            Arena.Step(0.3f);
+            Transform ghost = Engine.Live<SmolderProjectile>().Single().GetComponent<ProjectileController>().ghost.transform;
+            Transform[] cores = new[] { "Bubble_Interior1", "Bubble_Interior", "Bubble_SpawnNoisePan" }.Select(ghost.Find).ToArray();
+            Quaternion[] start = cores.Select(core => core.rotation).ToArray();
+            bool squashed = false;
+            for (int i = 0; i < 50; i++)
+            {
+                Engine.Step(0.02f);
+                squashed |= cores.All(core => core.localScale.y < 0.95f && core.localScale.x > 1.02f);
+            }
+            Assert.True(squashed);
+            Assert.All(cores.Zip(start), pair => Assert.True(Quaternion.Angle(pair.Second, pair.First.rotation) > 10f));
+
             Arena.Press(player.inputBank.skill4);
             Arena.Step(1f);
             SmolderBreathSurfaceMotion surface = Engine.Live<SmolderBreathSurfaceMotion>().First();
