@@ -98,7 +98,7 @@ internal sealed class SmolderRig {
             // Second and third indices are swapped to keep triangles facing outward after the X
             // mirror.
             for (int i = 0; i < indices; i += 3) { triangles[i] = r.ReadInt32(); triangles[i + 2] = r.ReadInt32(); triangles[i + 1] = r.ReadInt32(); }
-            rig.Mesh = new Mesh { name = "Smolder_Riot_SkinnedMesh", vertices = positions, normals = normals, uv = uvs, boneWeights = weights, bindposes = bindposes, triangles = triangles };
+            rig.Mesh = new Mesh { name = "Smolder_Riot_SkinnedMesh", indexFormat = UnityEngine.Rendering.IndexFormat.UInt32, vertices = positions, normals = normals, uv = uvs, boneWeights = weights, bindposes = bindposes, triangles = triangles };
             rig.Mesh.RecalculateBounds();
             for (int clipIndex = 0; clipIndex < assets; clipIndex++) {
                 int nameLength = r.ReadInt32();

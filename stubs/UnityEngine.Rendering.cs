@@ -10,6 +10,7 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
     public enum CullMode { Off = 0, Front = 1, Back = 2 }
+    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
 }
 
 namespace UnityEngine
@@ -35,7 +36,17 @@ namespace UnityEngine
         public Vector3[] normals { get => Copy(m_Normals); set => m_Normals = Store(value); }
         public Vector2[] uv { get => Copy(m_UV); set => m_UV = Store(value); }
         public Color[] colors { get => Copy(m_Colors); set => m_Colors = Store(value); }
-        public int[] triangles { get => Copy(m_Triangles); set { m_Triangles = Store(value); RecalculateBounds(); } }
+        public IndexFormat indexFormat { get; set; }
+        // A 16-bit index buffer can't hold an index past 65535, so such triangles are refused.
+        public int[] triangles
+        {
+            get => Copy(m_Triangles);
+            set
+            {
+                if (indexFormat == IndexFormat.UInt16 && value != null && value.Any(i => i > ushort.MaxValue)) { Debug.LogError("Mesh indices exceed the 16-bit index format."); return; }
+                m_Triangles = Store(value); RecalculateBounds();
+            }
+        }
         public BoneWeight[] boneWeights { get => Copy(m_BoneWeights); set => m_BoneWeights = Store(value); }
         public Matrix4x4[] bindposes { get => Copy(m_Bindposes); set => m_Bindposes = Store(value); }
         public Bounds bounds { get => m_Bounds; set => m_Bounds = value; }

@@ -88,6 +88,7 @@ namespace Solvavan.Smolder.Tests
         {
             string good = RigFile.Write(Bones);
             Assert.Equal(3, SmolderRig.Load(good).Bind.Length);
+            Assert.Equal(new[] { 0, 65536, 65535 }, SmolderRig.Load(RigFile.Write(Bones, vertices: 65537)).Mesh.triangles);
             byte[] bytes = File.ReadAllBytes(good);
             void Rejects(byte[] data, string message)
             {

@@ -13,12 +13,12 @@ namespace Solvavan.Smolder.Tests
         /// <summary>The x a bone takes in a clip, before the reader mirrors it.</summary>
         internal static float X(string clip) => 0.1f * (Array.IndexOf(Clips, clip) + 1);
 
-        internal static string Write(string[] bones, int[] parents = null)
+        internal static string Write(string[] bones, int[] parents = null, int vertices = 3)
         {
             string path = Path.Combine(Game.Folder, Guid.NewGuid() + ".smr");
             using var writer = new BinaryWriter(File.Create(path), Encoding.ASCII);
             writer.Write("SMR2".ToCharArray());
-            foreach (int count in new[] { bones.Length, 3, 3, Clips.Length }) writer.Write(count);
+            foreach (int count in new[] { bones.Length, vertices, 3, Clips.Length }) writer.Write(count);
             foreach (float value in new[] { -0.5f, 0f, -0.5f, 0.5f, 2f, 0.5f }) writer.Write(value);
             for (int i = 0; i < bones.Length; i++)
             {
@@ -28,10 +28,10 @@ namespace Solvavan.Smolder.Tests
                 Pose(writer, 0f, 0.5f);
                 Pose(writer, 0f, 0f);
             }
-            for (int i = 0; i < 3; i++) foreach (float value in new[] { i, i % 2, 0f, 0f, 0f, 1f, 0f, 0f }) writer.Write(value);
-            for (int i = 0; i < 3 * 4; i++) writer.Write(0);
-            for (int i = 0; i < 3; i++) foreach (float value in new[] { 1f, 0f, 0f, 0f }) writer.Write(value);
-            foreach (int index in new[] { 0, 1, 2 }) writer.Write(index);
+            for (int i = 0; i < vertices; i++) foreach (float value in new[] { i, i % 2, 0f, 0f, 0f, 1f, 0f, 0f }) writer.Write(value);
+            for (int i = 0; i < vertices * 4; i++) writer.Write(0);
+            for (int i = 0; i < vertices; i++) foreach (float value in new[] { 1f, 0f, 0f, 0f }) writer.Write(value);
+            foreach (int index in new[] { 0, vertices - 2, vertices - 1 }) writer.Write(index);
             foreach (string clip in Clips)
             {
                 writer.Write(clip.Length);
