@@ -83,7 +83,7 @@ internal sealed class SmolderCast
             ap, practice && !trueDamage, boss, !victim.alive);
         if (gain > 0) SmolderPlugin.AddStacks(Actor, gain);
 
-        if (ap && primary && practice && !trueDamage && Stacks >= 900 &&
+        if (ap && primary && practice && !trueDamage && Stacks >= SmolderBalance.ScorchStacks &&
             victim.alive)
         {
             SmolderScorch.Apply(victim, this);
@@ -114,7 +114,7 @@ internal sealed class SmolderCast
             CharacterBody.BodyFlags.ImmuneToExecutes;
         if ((victim.body.bodyFlags & executionImmunity) != 0)
             return;
-        if (victim.combinedHealthFraction > 0.065f)
+        if (victim.combinedHealthFraction > SmolderBalance.ExecuteFraction)
             return;
 
         // Cause death through the normal pipeline. Do not edit the victim's health.
@@ -178,11 +178,10 @@ internal static class SmolderCombat
         Ray ray = CameraRigController.ModifyAimRayIfApplicable(
             body.inputBank.GetAimRay(), body.gameObject, out float aimAdjust);
         TeamMask enemies = TeamMask.GetEnemyTeams(body.teamComponent.teamIndex);
-        float range = 55f;
         const float EntityTolerance = 0.1f;
 
         // Primary: a world intersection closer than a valid body wins.
-        float blockDistance = range + aimAdjust;
+        float blockDistance = SmolderBalance.PrimaryRange + aimAdjust;
         RaycastHit[] hits = Physics.RaycastAll(
             ray, blockDistance, LayerIndex.entityPrecise.mask | LayerIndex.world.mask,
             QueryTriggerInteraction.Collide);
@@ -197,7 +196,7 @@ internal static class SmolderCombat
             CharacterBody hitBody = hurtBox && hurtBox.healthComponent
                 ? hurtBox.healthComponent.body
                 : null;
-            if (PrimaryCandidate(body, hitBody, enemies, range) &&
+            if (PrimaryCandidate(body, hitBody, enemies, SmolderBalance.PrimaryRange) &&
                 Visible(body.corePosition, hit.point))
                 return hitBody;
         }
@@ -206,14 +205,14 @@ internal static class SmolderCombat
         float bestAngle = float.MaxValue, bestDistance = float.MaxValue;
         foreach (CharacterBody enemy in Enemies(body.teamComponent.teamIndex))
         {
-            if (!PrimaryCandidate(body, enemy, enemies, range)) continue;
+            if (!PrimaryCandidate(body, enemy, enemies, SmolderBalance.PrimaryRange)) continue;
             Vector3 point = enemy.mainHurtBox
                 ? enemy.mainHurtBox.transform.position
                 : enemy.corePosition;
             Vector3 toTarget = point - ray.origin;
             float angle = Vector3.Angle(ray.direction, toTarget);
             float ownerDistance = (point - body.corePosition).magnitude;
-            if (angle <= 12f &&
+            if (angle <= SmolderBalance.PrimaryCone &&
                 Visible(ray.origin, point) && Visible(body.corePosition, point) &&
                 (angle < bestAngle - EntityTolerance ||
                  (Mathf.Abs(angle - bestAngle) <= EntityTolerance &&
@@ -307,7 +306,7 @@ internal static class SmolderCombat
             Quaternion.identity,
             primary
                 ? 1f
-                : radius / 4.5f);
+                : radius / SmolderBalance.SneezeExplosionRadius);
     }
 }
 

@@ -27,7 +27,7 @@ namespace Solvavan.Smolder {
         internal const float ExecuteFraction = 0.065f;
         internal const float WaveWidthScale = 1.2f;
         internal const float WaveHalfWidth = 10.8f;
-        internal const float WaveCenterHalfWidth = 3.6000001f;
+        internal const float WaveCenterHalfWidth = WaveHalfWidth / 3f;
         internal const float FlightBolt = 0.35f;
         internal const float SneezeExplosionRadius = 4.5f;
 

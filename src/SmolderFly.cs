@@ -103,7 +103,7 @@ namespace Solvavan.Smolder
             }
 
             // The exit is requested by the authority only, after 3 s.
-            if (fixedAge >= 3f && isAuthority) outer.SetNextStateToMain();
+            if (fixedAge >= SmolderBalance.FlightDuration && isAuthority) outer.SetNextStateToMain();
         }
 
         public override void OnExit()

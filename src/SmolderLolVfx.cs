@@ -739,7 +739,7 @@ namespace Solvavan.Smolder
         private static void BuildUltimateWave(Transform root)
         {
             // The root is widened by 20% on X, and this applies to every wave layer.
-            root.localScale = new Vector3(1.2f,1f,1f);
+            root.localScale = new Vector3(SmolderBalance.WaveWidthScale,1f,1f);
             var coreNames = new[] { "FlamePillar_Core", "FlamePillar_Core1" };
             for (int i = 0; i < coreNames.Length; i++)
             {

@@ -75,7 +75,7 @@ public sealed class SmolderMain : GenericCharacterMain
         float angle = Vector3.SignedAngle(current, input, Vector3.up);
         // Turning is capped at 200 degrees per second; at a 0.02 s step that is 4 degrees per
         // frame.
-        float maximumTurn = 200f * Time.fixedDeltaTime;
+        float maximumTurn = SmolderBalance.GlideTurnSpeed * Time.fixedDeltaTime;
         horizontal = Quaternion.AngleAxis(
             Mathf.Clamp(angle, -maximumTurn, maximumTurn),
             Vector3.up) * current * speed;

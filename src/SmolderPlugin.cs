@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace Solvavan.Smolder
 {
-    [BepInPlugin(Guid, "Smolder", "0.7.10")]
+    [BepInPlugin(Guid, "Smolder", Version)]
     [BepInDependency("com.bepis.r2api.content_management")]
     [BepInDependency("com.bepis.r2api.prefab")]
     [BepInDependency("com.bepis.r2api.language")]

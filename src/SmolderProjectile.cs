@@ -49,7 +49,7 @@ public sealed class SmolderProjectile : MonoBehaviour {
             NetworkServer.Destroy(gameObject); return;
         }
         // Lifetime in seconds: fragments .65, sneezes 4.5, everything else 2.
-        float limit = Kind == SmolderProjectileKind.Fragment ? .65f : Kind == SmolderProjectileKind.Sneeze ? 4.5f : 2f;
+        float limit = Kind == SmolderProjectileKind.Fragment ? .65f : Kind == SmolderProjectileKind.Sneeze ? SmolderBalance.SneezeLifetime : 2f;
         if (age > limit) {
             if (Kind == SmolderProjectileKind.Fragment)
                 SmolderLolVfx.Play("Q_Lvl3_Bounce_Tar", transform.position, transform.rotation);
@@ -275,12 +275,12 @@ public sealed class SmolderProjectile : MonoBehaviour {
         switch (Kind) {
             case SmolderProjectileKind.Primary: PrimaryImpact(health, point); break;
             case SmolderProjectileKind.Fragment: cast.PrimaryHit(health, SmolderBalance.Primary(cast.Stacks) * .4f, point, .5f); break;
-            case SmolderProjectileKind.FlightBolt: cast.Hit(health, .35f, point, DamageSource.Utility, false, .5f, false, true); break;
+            case SmolderProjectileKind.FlightBolt: cast.Hit(health, SmolderBalance.FlightBolt, point, DamageSource.Utility, false, .5f, false, true); break;
             case SmolderProjectileKind.Sneeze:
                 // Slow and explosion only follow when Hit reports the damage landed.
                 if (cast.Hit(health, SmolderBalance.Sneeze(cast.Stacks), point, DamageSource.Secondary)) {
                     if (health.body != null) health.body.AddTimedBuff(RoR2Content.Buffs.Slow50, 1.5f);
-                    SmolderCombat.Area(cast, point, 4.5f, SmolderBalance.SneezeExplosion(cast.Stacks), DamageSource.Secondary, null, false);
+                    SmolderCombat.Area(cast, point, SmolderBalance.SneezeExplosionRadius, SmolderBalance.SneezeExplosion(cast.Stacks), DamageSource.Secondary, null, false);
                 }
                 return false;
         }
@@ -343,7 +343,7 @@ public sealed class SmolderProjectile : MonoBehaviour {
             touched.Add(body.healthComponent);
             if (cast.Hit(body.healthComponent, SmolderBalance.WaveDamage(right), body.corePosition, DamageSource.Special) && body != null) {
                 // Bodies near the wave centre line (within 3.6) also get the heavier slow.
-                if (Mathf.Abs(right) <= 3.6f) body.AddTimedBuff(RoR2Content.Buffs.Slow80, 2f);
+                if (Mathf.Abs(right) <= SmolderBalance.WaveCenterHalfWidth) body.AddTimedBuff(RoR2Content.Buffs.Slow80, 2f);
                 SmolderLolVfx.Play("R_tar", body.corePosition, transform.rotation);
             }
         }

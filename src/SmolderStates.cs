@@ -21,7 +21,7 @@ namespace Solvavan.Smolder
             base.OnEnter();
             // Example: at attack speed 1 the windup is 0.25 s, and at 2.5 or higher it is 0.1 s.
             // Attack speeds below 1 are not slowed.
-            duration = 0.25f / Mathf.Clamp(attackSpeedStat, 1f, 2.5f);
+            duration = SmolderBalance.PrimaryCastTime / Mathf.Clamp(attackSpeedStat, 1f, 2.5f);
             target = SmolderCombat.PrimaryTarget(characterBody);
             // The lock is held for the windup, so aim changes during the cast cannot retarget the
             // breath.
