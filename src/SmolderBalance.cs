@@ -10,6 +10,7 @@ namespace Solvavan.Smolder {
         internal const int FragmentStacks = 400;
         internal const int ScorchStacks = 900;
         internal const float PrimaryCooldown = 2f;
+        internal const float SneezeCooldown = 7f;
         internal const float FlightCooldown = 12f;
         internal const float MamaCooldown = 40f;
         internal const float PrimaryCastTime = 0.25f;

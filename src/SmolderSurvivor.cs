@@ -140,7 +140,7 @@ namespace Solvavan.Smolder
             SetupSlot(locator.primary, "SmolderPrimary", "SOLVAVAN_SMOLDER_PRIMARY", "SOLVAVAN_SMOLDER_PRIMARY_DESC",
                 typeof(SmolderFireBreath), SmolderIcons.Primary, SmolderBalance.PrimaryCooldown, "Weapon", true);
             SetupSlot(locator.secondary, "SmolderSecondary", "SOLVAVAN_SMOLDER_SECONDARY", "SOLVAVAN_SMOLDER_SECONDARY_DESC",
-                typeof(SmolderSneeze), SmolderIcons.Secondary, SmolderParity.SneezeAdjustedCooldown, "Weapon", true);
+                typeof(SmolderSneeze), SmolderIcons.Secondary, SmolderBalance.SneezeCooldown, "Weapon", true);
             SetupSlot(locator.utility, "SmolderUtility", "SOLVAVAN_SMOLDER_UTILITY", "SOLVAVAN_SMOLDER_UTILITY_DESC",
                 typeof(SmolderFly), SmolderIcons.Utility, SmolderBalance.FlightCooldown, "Body", true);
             SetupSlot(locator.special, "SmolderSpecial", "SOLVAVAN_SMOLDER_SPECIAL", "SOLVAVAN_SMOLDER_SPECIAL_DESC",
