@@ -40,10 +40,10 @@ internal sealed class SmolderCast
         if (!NetworkServer.active || !Actor || !victim || !victim.alive)
             return false;
 
-        TeamIndex enemy = victim.body && victim.body.teamComponent
+        TeamIndex victimTeam = victim.body && victim.body.teamComponent
             ? victim.body.teamComponent.teamIndex
             : TeamIndex.Neutral;
-        if (!victim.body || !victim.body.teamComponent || enemy == Team)
+        if (!victim.body || !victim.body.teamComponent || victimTeam == Team)
             return false;
 
         // Area follow-ups are their own hits. They cannot continue a primary's proc chain.
@@ -76,14 +76,14 @@ internal sealed class SmolderCast
             return false;
 
         // R never earns practice and never feeds itself. Items are excluded by source.
-        bool ap = source == DamageSource.Primary || source == DamageSource.Secondary ||
+        bool eligible = source == DamageSource.Primary || source == DamageSource.Secondary ||
                   source == DamageSource.Utility;
         bool boss = victim.body && (victim.body.isElite || victim.body.isBoss);
         int gain = SmolderBalance.PracticeGain(
-            ap, practice && !trueDamage, boss, !victim.alive);
+            eligible, practice && !trueDamage, boss, !victim.alive);
         if (gain > 0) SmolderPlugin.AddStacks(Actor, gain);
 
-        if (ap && primary && practice && !trueDamage && Stacks >= SmolderBalance.ScorchStacks &&
+        if (eligible && primary && practice && !trueDamage && Stacks >= SmolderBalance.ScorchStacks &&
             victim.alive)
         {
             SmolderScorch.Apply(victim, this);
@@ -178,7 +178,7 @@ internal static class SmolderCombat
         Ray ray = CameraRigController.ModifyAimRayIfApplicable(
             body.inputBank.GetAimRay(), body.gameObject, out float aimAdjust);
         TeamMask enemies = TeamMask.GetEnemyTeams(body.teamComponent.teamIndex);
-        const float EntityTolerance = 0.1f;
+        const float AngleTolerance = 0.1f;
 
         // Primary: a world intersection closer than a valid body wins.
         float blockDistance = SmolderBalance.PrimaryRange + aimAdjust;
@@ -214,8 +214,8 @@ internal static class SmolderCombat
             float ownerDistance = (point - body.corePosition).magnitude;
             if (angle <= SmolderBalance.PrimaryCone &&
                 Visible(ray.origin, point) && Visible(body.corePosition, point) &&
-                (angle < bestAngle - EntityTolerance ||
-                 (Mathf.Abs(angle - bestAngle) <= EntityTolerance &&
+                (angle < bestAngle - AngleTolerance ||
+                 (Mathf.Abs(angle - bestAngle) <= AngleTolerance &&
                   ownerDistance < bestDistance)))
             {
                 bestTarget = enemy;

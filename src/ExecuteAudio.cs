@@ -16,21 +16,21 @@ internal static class SmolderExecuteAudio
 
     internal static void Register()
     {
-        for (int version = 0; version < effects.Length; version++)
+        for (int skin = 0; skin < effects.Length; skin++)
         {
-            string cue = version == 1 ? "Q_execute_heavenscale" : "Q_execute_original";
+            string cue = skin == 1 ? "Q_execute_heavenscale" : "Q_execute_original";
             GameObject source = new GameObject("Smolder_" + cue);
             source.AddComponent<EffectComponent>();
             // Pooling is disabled so each spawned instance runs Start again and plays its cue.
             source.AddComponent<VFXAttributes>().DoNotPool = true;
             source.AddComponent<DestroyOnTimer>().duration = 1f;
             source.AddComponent<SmolderExecutionSound>().Cue = cue;
-            effects[version] = PrefabAPI.InstantiateClone(
+            effects[skin] = PrefabAPI.InstantiateClone(
                 source, source.name + "Prefab", false);
             // Only the clone is registered; the temporary scene object is removed immediately so
             // it never lingers.
             Object.DestroyImmediate(source);
-            ContentAddition.AddEffect(effects[version]);
+            ContentAddition.AddEffect(effects[skin]);
         }
     }
 

@@ -167,7 +167,7 @@ namespace Solvavan.Smolder {
             aimYaw = SmolderAnimationMath.Damp(aimYaw, shouldAim ? Mathf.Clamp(Mathf.DeltaAngle(yaw, targetYaw) * 0.35f, -22f, 22f) : 0f, dt, 10f);
 
             float actionWeight = attack != null ? SmolderAnimationMath.AttackWeight(attackTime, attackDuration, Recovery) : 0f;
-            SmolderRig.Clip idle = rig.Clips["idle"], run = rig.Clips["run"], fly2 = rig.Clips["fly"], glide2 = rig.Clips["glide"];
+            SmolderRig.Clip idle = rig.Clips["idle"], run = rig.Clips["run"], flyClip = rig.Clips["fly"], glideClip = rig.Clips["glide"];
             SmolderRig.Clip hover = rig.Clips["fly_hover"], flame = rig.Clips["primary"];
             // The jaw flinch for a flight shot plays only when no attack layer is visible, at up
             // to 70% strength.
@@ -179,10 +179,10 @@ namespace Solvavan.Smolder {
                 SmolderRig.Pose pose = runWeight > 0.999f ? Sample(run, runTime, i, true) : Sample(idle, idleTime, i, true);
                 if (runWeight > 0.001f && runWeight <= 0.999f) pose = Blend(pose, Sample(run, runTime, i, true), runWeight);
                 if (airWeight > 0.001f) {
-                    SmolderRig.Pose air = poweredWeight > 0.999f ? Sample(fly2, airTime, i, true) : Sample(hover, airTime, i, true);
-                    if (poweredWeight > 0.001f && poweredWeight <= 0.999f) air = Blend(air, Sample(fly2, airTime, i, true), poweredWeight);
-                    SmolderRig.Pose movement = glideWeight > 0.999f ? Sample(glide2, glideTime, i, true) : air;
-                    if (glideWeight > 0.001f && glideWeight <= 0.999f) movement = Blend(movement, Sample(glide2, glideTime, i, true), glideWeight);
+                    SmolderRig.Pose air = poweredWeight > 0.999f ? Sample(flyClip, airTime, i, true) : Sample(hover, airTime, i, true);
+                    if (poweredWeight > 0.001f && poweredWeight <= 0.999f) air = Blend(air, Sample(flyClip, airTime, i, true), poweredWeight);
+                    SmolderRig.Pose movement = glideWeight > 0.999f ? Sample(glideClip, glideTime, i, true) : air;
+                    if (glideWeight > 0.001f && glideWeight <= 0.999f) movement = Blend(movement, Sample(glideClip, glideTime, i, true), glideWeight);
                     pose = Blend(pose, movement, airWeight);
                 }
                 if (actionWeight > 0.001f) {

@@ -126,28 +126,28 @@ namespace Solvavan.Smolder
                     || emitter.name == "Projected1" || emitter.name == "Bubble_Stencil" || emitter.name == "Bubble_Mid")) { continue; }
                 // SneezeEmitter returns null for emitters it does not list, so those are dropped
                 // further down.
-                var ghostEmitter = ghost && effect.name == "Smolder_Base_W_mis" ? SneezeEmitter(emitter) : emitter;
+                var prepared = ghost && effect.name == "Smolder_Base_W_mis" ? SneezeEmitter(emitter) : emitter;
                 if (ghost)
                 {
                     if (effect.name == "Smolder_Base_Q_Mis_Lvl2" || effect.name == "Smolder_Base_Q_Mis_Lvl3" || effect.name == "Smolder_Base_Q_Mis_Lvl3_Bounce")
                     {
                         // Q level 2, level 3 and bounce ghosts are rebuilt from the source
                         // emitter, which replaces any sneeze copy.
-                        ghostEmitter = PrimaryEmitter(emitter, effect.name.EndsWith("_Bounce"));
+                        prepared = PrimaryEmitter(emitter, effect.name.EndsWith("_Bounce"));
                     }
                 }
                 if (!ghost)
                 {
                     if (effect.name == "Smolder_Base_Q_AoE_Lvl2" || effect.name == "Smolder_Base_Q_Burn")
                     {
-                        ghostEmitter = PrimaryImpactEmitter(emitter, effect.name.EndsWith("_Burn"));
+                        prepared = PrimaryImpactEmitter(emitter, effect.name.EndsWith("_Burn"));
                     }
                 }
                 // Applies to both ghost and effect builds of the ally tell. Only the ground lines
                 // survive.
-                if (effect.name == "Smolder_Base_R_Tell_Ally") { ghostEmitter = UltimateTell(emitter); }
-                if (ghostEmitter == null) { continue; }
-                CreateEmitter(root.transform, ghostEmitter, ghost);
+                if (effect.name == "Smolder_Base_R_Tell_Ally") { prepared = UltimateTell(emitter); }
+                if (prepared == null) { continue; }
+                CreateEmitter(root.transform, prepared, ghost);
                 // The duration takes the longest emitter, using its delay plus at most 5 s of
                 // emission (none for single bursts) plus at most 10 s of lifetime. It is measured
                 // on the source emitter, not the modified copy.
@@ -411,12 +411,12 @@ namespace Solvavan.Smolder
             // Billboards scale their imported size by 0.016. For example, a scale of 12 gives
             // about 0.19 m. Mesh particles use the scale directly, because the meshes are already
             // converted.
-            var surface = !string.IsNullOrEmpty(data.mesh); var source = surface ? 1f : .016f;
+            var surface = !string.IsNullOrEmpty(data.mesh); var sizeFactor = surface ? 1f : .016f;
             // Flat billboards with a wide X and no real Y get a square size.
             var visualScale = data.scale; if (!surface && Mathf.Abs(visualScale.y) <= 1f && Mathf.Abs(visualScale.x) > 5f) { visualScale.y = visualScale.x; }
-            main.startSizeX = Mathf.Max(.001f, Mathf.Abs(visualScale.x) * source);
-            main.startSizeY = Mathf.Max(.001f, Mathf.Abs(visualScale.y) * source);
-            main.startSizeZ = Mathf.Max(.001f, Mathf.Abs(visualScale.z) * source);
+            main.startSizeX = Mathf.Max(.001f, Mathf.Abs(visualScale.x) * sizeFactor);
+            main.startSizeY = Mathf.Max(.001f, Mathf.Abs(visualScale.y) * sizeFactor);
+            main.startSizeZ = Mathf.Max(.001f, Mathf.Abs(visualScale.z) * sizeFactor);
             // The rate is capped at 600 per second. Single emitters emit exactly one particle at
             // time zero.
             var emission = system.emission; emission.enabled = true; emission.rateOverTime = data.single ? 0f : Mathf.Clamp(data.rate, 0f, 600f);
@@ -477,18 +477,18 @@ namespace Solvavan.Smolder
             if (surface)
             {
                 renderer.renderMode = ParticleSystemRenderMode.Mesh;
-                var source3 = meshes[data.mesh];
+                var particleMesh = meshes[data.mesh];
                 if (data.scale.x < 0f || data.scale.y < 0f || data.scale.z < 0f)
                 {
                     // The mirrored mesh is a new copy made for each emitter, so the cached mesh
                     // stays unchanged.
-                    source3 = UnityEngine.Object.Instantiate(source3);
-                    var vertices = source3.vertices; var sign = new Vector3(Mathf.Sign(data.scale.x), Mathf.Sign(data.scale.y), Mathf.Sign(data.scale.z));
+                    particleMesh = UnityEngine.Object.Instantiate(particleMesh);
+                    var vertices = particleMesh.vertices; var sign = new Vector3(Mathf.Sign(data.scale.x), Mathf.Sign(data.scale.y), Mathf.Sign(data.scale.z));
                     // Mirror a copy of the mesh on each axis with a negative scale.
                     for (int i = 0; i < vertices.Length; i++) { vertices[i] = Vector3.Scale(vertices[i], sign); }
-                    source3.vertices = vertices; source3.RecalculateBounds();
+                    particleMesh.vertices = vertices; particleMesh.RecalculateBounds();
                 }
-                renderer.mesh = source3;
+                renderer.mesh = particleMesh;
             }
             else { renderer.renderMode = data.ground ? ParticleSystemRenderMode.HorizontalBillboard : ParticleSystemRenderMode.Billboard; }
             if (data.ground) { child.AddComponent<SmolderVfxGround>(); }
@@ -610,8 +610,8 @@ namespace Solvavan.Smolder
 
         private static void BuildPrimaryBurst(Transform root, bool fragment)
         {
-            var damage = definitions["Smolder_Base_Q_AoE_Lvl2"];
-            foreach (var emitter in damage.emitters)
+            var area = definitions["Smolder_Base_Q_AoE_Lvl2"];
+            foreach (var emitter in area.emitters)
             {
                 // Only the edge ring, the centre flash and the glow become a single centred burst.
                 bool ring = emitter.name == "AoE_Edge_Hardline";
@@ -807,10 +807,10 @@ namespace Solvavan.Smolder
         private static void BuildUltimateImpact(Transform root)
         {
             // A short upward fire burst at the impact point.
-            var smoke = UltimateLayer("Wave_Fire_Horiz_L"); smoke.local = false; smoke.rate = 85f; smoke.duration = .08f; smoke.lifetime = .25f;
-            smoke.scale = Vector3.one * 90f; smoke.shape = new Vector3(50f,50f,50f); smoke.color = new Color(1f,.85f,.5f,.85f);
-            for (int i = 0; i < smoke.velocities.Length; i++) { smoke.velocities[i] = new Vector3(0f, 130f, 0f); }
-            CreateEmitter(root, smoke, false);
+            var burst = UltimateLayer("Wave_Fire_Horiz_L"); burst.local = false; burst.rate = 85f; burst.duration = .08f; burst.lifetime = .25f;
+            burst.scale = Vector3.one * 90f; burst.shape = new Vector3(50f,50f,50f); burst.color = new Color(1f,.85f,.5f,.85f);
+            for (int i = 0; i < burst.velocities.Length; i++) { burst.velocities[i] = new Vector3(0f, 130f, 0f); }
+            CreateEmitter(root, burst, false);
         }
     }
 }

@@ -68,12 +68,12 @@ public sealed class SmolderProjectile : MonoBehaviour {
         // inside are never true here because both returned earlier.
         if (target != null && target.healthComponent != null && target.healthComponent.alive && Kind != SmolderProjectileKind.Sneeze) {
             Vector3 aim = target.corePosition - transform.position;
-            const float bowRadiansPerSecond = 20f;
-            const float throughArrowRadiansPerSecond = 5f;
+            const float primaryTurnRadiansPerSecond = 20f;
+            const float homingTurnRadiansPerSecond = 5f;
             // At 5 rad/s and a 0.02 s step, heading turns at most 0.1 rad (about 5.7 degrees) per
             // tick.
             Vector3 desired = Vector3.RotateTowards(transform.forward, aim.normalized,
-                (Kind == SmolderProjectileKind.Primary ? bowRadiansPerSecond : throughArrowRadiansPerSecond)
+                (Kind == SmolderProjectileKind.Primary ? primaryTurnRadiansPerSecond : homingTurnRadiansPerSecond)
                 * Time.fixedDeltaTime, 0f);
             transform.rotation = Util.QuaternionSafeLookRotation(desired);
         }
@@ -164,15 +164,15 @@ public sealed class SmolderProjectile : MonoBehaviour {
         float simulationStep = Time.fixedDeltaTime;
         float damageRadius = SmolderBalance.SneezeRadius(age);
         float currentGroundRadius = SmolderBalance.SneezeGroundRadius(age);
-        Vector3 previousCore = transform.position;
-        Ray groundCheck = new Ray(previousCore + Vector3.up * .1f, Vector3.down);
+        Vector3 core = transform.position;
+        Ray groundCheck = new Ray(core + Vector3.up * .1f, Vector3.down);
         // Ground search reaches the floor height for the current radius on a .65 slope plus a .45
         // margin, so rolling on slopes still counts as contact.
         float searchDistance = SmolderBalance.SneezeFloorHeight(currentGroundRadius, .65f) + .45f;
         bool touchingGround = Physics.Raycast(groundCheck, out RaycastHit initialGround,
             searchDistance, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
             && SmolderBalance.SneezeCanBounce(initialGround.normal.y)
-            && (previousCore.y - initialGround.point.y) * initialGround.normal.y
+            && (core.y - initialGround.point.y) * initialGround.normal.y
             <= currentGroundRadius + .06f;
         // Ground contact only counts while not rising faster than .1, so a fresh bounce is not
         // pulled back down.
@@ -182,7 +182,7 @@ public sealed class SmolderProjectile : MonoBehaviour {
         // While resting on ground the core is snapped to floor height, keeping the sphere from
         // sinking or hovering.
         if (continuousContact) {
-            previousCore.y = initialGround.point.y
+            core.y = initialGround.point.y
                 + SmolderBalance.SneezeFloorHeight(currentGroundRadius, initialGround.normal.y);
             BounceSneeze(initialGround);
         }
@@ -201,37 +201,37 @@ public sealed class SmolderProjectile : MonoBehaviour {
             float travelRate = travel.magnitude;
             // Almost stationary: still deal damage in place, then stop moving this tick.
             if (travelRate < .001f) {
-                SweepSneezeDamage(previousCore, Vector3.forward, 0f, damageRadius);
+                SweepSneezeDamage(core, Vector3.forward, 0f, damageRadius);
                 break;
             }
             Vector3 direction = travel / travelRate;
             transform.rotation = Util.QuaternionSafeLookRotation(direction);
             float distance = travelRate * remaining;
-            bool hitSlopedGround = Physics.SphereCast(previousCore, currentGroundRadius,
-                direction, out RaycastHit ground, distance, LayerIndex.world.mask,
+            bool hitSurface = Physics.SphereCast(core, currentGroundRadius,
+                direction, out RaycastHit surface, distance, LayerIndex.world.mask,
                 QueryTriggerInteraction.Ignore);
-            if (hitSlopedGround)
-                distance = Mathf.Max(0f, ground.distance);
-            SweepSneezeDamage(previousCore, direction, distance, damageRadius);
-            previousCore += direction * distance;
-            if (!hitSlopedGround) break;
+            if (hitSurface)
+                distance = Mathf.Max(0f, surface.distance);
+            SweepSneezeDamage(core, direction, distance, damageRadius);
+            core += direction * distance;
+            if (!hitSurface) break;
             // A surface too steep to bounce on (a wall) ends the sneeze with its area effect.
-            if (!SmolderBalance.SneezeCanBounce(ground.normal.y)) {
-                transform.position = previousCore;
-                SmolderLolVfx.Play("W_AoE", previousCore, transform.rotation);
+            if (!SmolderBalance.SneezeCanBounce(surface.normal.y)) {
+                transform.position = core;
+                SmolderLolVfx.Play("W_AoE", core, transform.rotation);
                 NetworkServer.Destroy(gameObject);
                 return;
             }
             // Time is used in proportion to distance covered; the .03 push along the normal keeps
             // the next cast from starting inside the surface.
             remaining -= distance / travelRate;
-            previousCore += ground.normal * .03f;
+            core += surface.normal * .03f;
             // Only the first contact in a tick bounces; later sub-steps slide along the surface.
-            if (!continuousContact) BounceSneeze(ground);
+            if (!continuousContact) BounceSneeze(surface);
             continuousContact = true;
-            normal = ground.normal;
+            normal = surface.normal;
         }
-        transform.position = previousCore;
+        transform.position = core;
     }
 
     /// <summary>

@@ -47,9 +47,9 @@ internal sealed class SmolderRig {
             // allocating huge arrays.
             if (new string(r.ReadChars(4)) != "SMR2")
                 throw new InvalidDataException("SMR2 model required: rerun Tools/convert_rig.py.");
-            int bones = r.ReadInt32(), vertices = r.ReadInt32(), indices = r.ReadInt32(), assets = r.ReadInt32();
+            int bones = r.ReadInt32(), vertices = r.ReadInt32(), indices = r.ReadInt32(), clipCount = r.ReadInt32();
             if (bones < 1 || bones > 512 || vertices < 1 || vertices > 100000 ||
-                indices < 3 || indices > 600000 || assets < 1 || assets > 32)
+                indices < 3 || indices > 600000 || clipCount < 1 || clipCount > 32)
                 throw new InvalidDataException("Invalid Smolder model dimensions.");
             Vector3 boundsMin = Vector(r), boundsMax = Vector(r);
             var rig = new SmolderRig { Parents = new int[bones], Bind = new Pose[bones], BoneNames = new string[bones], AttackMask = new float[bones] };
@@ -100,7 +100,7 @@ internal sealed class SmolderRig {
             for (int i = 0; i < indices; i += 3) { triangles[i] = r.ReadInt32(); triangles[i + 2] = r.ReadInt32(); triangles[i + 1] = r.ReadInt32(); }
             rig.Mesh = new Mesh { name = "Smolder_Riot_SkinnedMesh", indexFormat = UnityEngine.Rendering.IndexFormat.UInt32, vertices = positions, normals = normals, uv = uvs, boneWeights = weights, bindposes = bindposes, triangles = triangles };
             rig.Mesh.RecalculateBounds();
-            for (int clipIndex = 0; clipIndex < assets; clipIndex++) {
+            for (int clipIndex = 0; clipIndex < clipCount; clipIndex++) {
                 int nameLength = r.ReadInt32();
                 if (nameLength < 1 || nameLength > 64)
                     throw new InvalidDataException("Invalid animation name.");
