@@ -110,9 +110,7 @@ internal sealed class SmolderCast
         if (victim.body.HasBuff(RoR2Content.Buffs.Immune) ||
             victim.body.HasBuff(RoR2Content.Buffs.HiddenInvincibility))
             return;
-        const CharacterBody.BodyFlags executionImmunity =
-            CharacterBody.BodyFlags.ImmuneToExecutes;
-        if ((victim.body.bodyFlags & executionImmunity) != 0)
+        if ((victim.body.bodyFlags & CharacterBody.BodyFlags.ImmuneToExecutes) != 0)
             return;
         if (victim.combinedHealthFraction > SmolderBalance.ExecuteFraction)
             return;
@@ -323,8 +321,7 @@ public sealed class SmolderScorch : MonoBehaviour
 
     internal static void Apply(HealthComponent target, SmolderCast source)
     {
-        SmolderScorch[] existing = target.GetComponents<SmolderScorch>();
-        foreach (SmolderScorch scorch in existing)
+        foreach (SmolderScorch scorch in target.GetComponents<SmolderScorch>())
             if (scorch.cast != null && scorch.cast.Actor == source.Actor)
             {
                 // Refresh this caster's burn.

@@ -71,9 +71,8 @@ internal static class SmolderItemDisplays
         // the original asset.
         var groups = (ItemDisplayRuleSet.KeyAssetRuleGroup[])
             original.keyAssetRuleGroups.Clone();
-        foreach (var grouped in groups)
+        foreach (var group in groups)
         {
-            var group = grouped;
             if (group.displayRuleGroup.rules == null) continue;
             foreach (ItemDisplayRule rule in group.displayRuleGroup.rules)
             {

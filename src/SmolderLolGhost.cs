@@ -13,8 +13,7 @@ public sealed class SmolderLolGhost : MonoBehaviour
     }
     private void DetachTrails()
     {
-        TrailRenderer[] trails = GetComponentsInChildren<TrailRenderer>();
-        foreach (TrailRenderer trail in trails) {
+        foreach (TrailRenderer trail in GetComponentsInChildren<TrailRenderer>()) {
             trail.transform.SetParent(null, true);
             trail.emitting = false;
             // Waits one trail lifetime plus 0.1 s, so the last segment fades completely before the

@@ -21,11 +21,10 @@ namespace Solvavan.Smolder
 
         internal static void Register()
         {
-            AsyncOperationHandle<GameObject> loader = Addressables.LoadAssetAsync<GameObject>(
-                "RoR2/Base/Commando/CommandoBody.prefab");
             // Assets are loaded synchronously, so registration blocks until the asset is ready. A
             // missing body or display prefab stops registration with an error.
-            GameObject clonedBody = loader.WaitForCompletion();
+            GameObject clonedBody = Addressables.LoadAssetAsync<GameObject>(
+                "RoR2/Base/Commando/CommandoBody.prefab").WaitForCompletion();
             if (clonedBody == null) throw new Exception("CommandoBody missing from the game.");
 
             // The clone is registered for networking so that the body can be spawned over the
@@ -74,9 +73,8 @@ namespace Solvavan.Smolder
             ContentAddition.AddBuffDef(SmolderPlugin.ScorchBuff);
             ContentAddition.AddBody(Body);
 
-            AsyncOperationHandle<GameObject> displayLoader = Addressables.LoadAssetAsync<GameObject>(
-                "RoR2/Base/Commando/CommandoDisplay.prefab");
-            GameObject commandoDisplay = displayLoader.WaitForCompletion();
+            GameObject commandoDisplay = Addressables.LoadAssetAsync<GameObject>(
+                "RoR2/Base/Commando/CommandoDisplay.prefab").WaitForCompletion();
             if (commandoDisplay == null) throw new Exception("CommandoDisplay missing from the game.");
             GameObject display = PrefabAPI.InstantiateClone(commandoDisplay, "SmolderDisplay", false);
             CharacterModel currentModel = display.GetComponentInChildren<CharacterModel>(true);
@@ -103,9 +101,8 @@ namespace Solvavan.Smolder
             def.desiredSortPosition = 22.5f;
             ContentAddition.AddSurvivorDef(def);
 
-            AsyncOperationHandle<GameObject> masterLoader = Addressables.LoadAssetAsync<GameObject>(
-                "RoR2/Base/Commando/CommandoMonsterMaster.prefab");
-            GameObject commandoMonsterMaster = masterLoader.WaitForCompletion();
+            GameObject commandoMonsterMaster = Addressables.LoadAssetAsync<GameObject>(
+                "RoR2/Base/Commando/CommandoMonsterMaster.prefab").WaitForCompletion();
             // The AI master is optional. When Commando's master cannot be loaded, registration
             // finishes without one.
             if (commandoMonsterMaster != null)
@@ -127,15 +124,11 @@ namespace Solvavan.Smolder
 
         static void SetupSkills(SkillLocator locator)
         {
-            bool addImplementation = false;
-            ContentAddition.AddEntityState(typeof(SmolderMain), out addImplementation);
-            ContentAddition.AddEntityState(typeof(SmolderFireBreath), out addImplementation);
-            addImplementation = false;
-            ContentAddition.AddEntityState(typeof(SmolderSneeze), out addImplementation);
-            addImplementation = false;
-            ContentAddition.AddEntityState(typeof(SmolderFly), out addImplementation);
-            addImplementation = false;
-            ContentAddition.AddEntityState(typeof(SmolderMama), out addImplementation);
+            ContentAddition.AddEntityState(typeof(SmolderMain), out _);
+            ContentAddition.AddEntityState(typeof(SmolderFireBreath), out _);
+            ContentAddition.AddEntityState(typeof(SmolderSneeze), out _);
+            ContentAddition.AddEntityState(typeof(SmolderFly), out _);
+            ContentAddition.AddEntityState(typeof(SmolderMama), out _);
 
             SetupSlot(locator.primary, "SmolderPrimary", "SOLVAVAN_SMOLDER_PRIMARY", "SOLVAVAN_SMOLDER_PRIMARY_DESC",
                 typeof(SmolderFireBreath), SmolderIcons.Primary, SmolderBalance.PrimaryCooldown, "Weapon", true);
@@ -153,7 +146,7 @@ namespace Solvavan.Smolder
             // Only the primary gets the custom skill def type. Every other slot uses the plain
             // SkillDef.
             SkillDef def = state == typeof(SmolderFireBreath)
-                ? (SkillDef)ScriptableObject.CreateInstance<SmolderQSkillDef>()
+                ? ScriptableObject.CreateInstance<SmolderQSkillDef>()
                 : ScriptableObject.CreateInstance<SkillDef>();
             def.name = uniqueName + "Def";
             def.skillName = uniqueName;

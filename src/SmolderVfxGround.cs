@@ -24,7 +24,7 @@ public sealed class SmolderVfxGround : MonoBehaviour
         // object.
         Vector3 origin = transform.position + Vector3.up * 10f;
         if (Physics.Raycast(origin, Vector3.down, out hit, 40f,
-                (int)RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) {
+                RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) {
             // The 0.04 lift keeps the effect from z-fighting with the ground surface.
             transform.position = hit.point + Vector3.up * .04f;
         }
