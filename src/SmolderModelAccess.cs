@@ -1,7 +1,7 @@
 using RoR2;
 
 namespace Solvavan.Smolder {
-/// <summary>Main-state accessor kept isolated from EntityStates internals.</summary>
+/// <summary>Finds the animation that drives a body's model.</summary>
 internal static class SmolderModelAccess
 {
     internal static SmolderAnimation AnimationFor(CharacterBody body)

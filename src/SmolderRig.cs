@@ -73,8 +73,8 @@ internal sealed class SmolderRig {
                 rig.AttackMask[i] = name == "Neck1" || (parent >= 0 && rig.AttackMask[parent] >= .99f) ? 1f
                     : name == "Spine1" ? .12f : name == "Spine2" ? .2f : name == "Spine3" ? .3f : 0f;
                 rig.Bind[i] = Pose.Read(r);
-                Pose final = Pose.Read(r);
-                bindposes[i] = Matrix4x4.TRS(final.Position, final.Rotation, final.Scale);
+                Pose bindpose = Pose.Read(r);
+                bindposes[i] = Matrix4x4.TRS(bindpose.Position, bindpose.Rotation, bindpose.Scale);
             }
 
             var positions = new Vector3[vertices]; var normals = new Vector3[vertices];

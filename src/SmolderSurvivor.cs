@@ -7,7 +7,6 @@ using System;
 using EntityStates;
 using KinematicCharacterController;
 using System.Reflection;
-using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace Solvavan.Smolder
 {
